@@ -18,8 +18,8 @@ internal sealed class PrivacyHotkey : NativeWindow {
   private static extern bool UnregisterHotKey(IntPtr window, int id);
 
   protected override void WndProc(ref Message message) {
-    const int hotkeyMessage = 786;
-    // 786 is WM_HOTKEY; WParam carries the id passed to RegisterHotKey, so only presses of hotkey
+    const int hotkeyMessage = 0x0312;
+    // 0x0312 is WM_HOTKEY; WParam carries the id passed to RegisterHotKey, so only presses of hotkey
     // 1 are reported.
     if (message.Msg == hotkeyMessage && message.WParam.ToInt32() == 1) {
       Console.WriteLine("toggle");
